@@ -199,7 +199,7 @@ namespace FileEncryptionDecryption
                 case FileTypeEnum.EncryptedPngImage:
                 case FileTypeEnum.EncryptedPozFile:
                     destinationBytes = Encryption.Decrypt(sourceBytes);
-                    var reader = ZipFile.Read(destinationBytes);
+                    var reader = ZipFile.Read(new MemoryStream(destinationBytes));
                     var ms = new MemoryStream();
                     reader[0].Extract(ms);
                     // Extract leaves the position at the end, so it is rewound before the caller
