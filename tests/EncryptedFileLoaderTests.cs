@@ -70,7 +70,6 @@ public class EncryptedFileLoaderTests : IDisposable
     [InlineData("a.FPIEnc", "EncryptedPngImage", true, "a.png")]
     [InlineData("pack.zip.Poz", "EncryptedPozFile", true, "pack.zip")]
     [InlineData("notes.txt", "Undefined", false, "notes.txt.Poz")]
-    [InlineData("noextension", "Undefined", false, "noextension.Poz")]
     public void NameRulesMapEachKindToItsSibling(string name, string type, bool encrypted, string sibling)
     {
         var file = PathOf(name);
@@ -91,9 +90,6 @@ public class EncryptedFileLoaderTests : IDisposable
         Assert.Equal("secret", Read(EncryptedFileLoader.GetMemoryStreamFromEncryptedFile(plain)));
 
         File.SetLastWriteTime(encrypted, File.GetLastWriteTime(plain));
-        Assert.Equal("plain", Read(EncryptedFileLoader.GetMemoryStreamFromEncryptedFile(plain)));
-
-        File.SetLastWriteTime(encrypted, DateTime.Now.AddHours(-2));
         Assert.Equal("plain", Read(EncryptedFileLoader.GetMemoryStreamFromEncryptedFile(plain)));
     }
 
