@@ -76,6 +76,8 @@ public class EncryptedFileLoaderTests : IDisposable
         Assert.Equal(type, EncryptedFileLoader.GetFileType(file).ToString());
         Assert.Equal(encrypted, EncryptedFileLoader.IsEncryptedFileType(file));
         Assert.Equal(PathOf(sibling), EncryptedFileLoader.GetDestinationFilename(file));
+        Assert.Equal(sibling, EncryptedFileLoader.GetDestinationFilename(name));
+        Assert.Equal(Path.Combine("sub", sibling), EncryptedFileLoader.GetDestinationFilename(Path.Combine("sub", name)));
         Assert.Equal(encrypted ? file : PathOf(sibling), EncryptedFileLoader.GetEncryptedFilename(file));
         Assert.Equal(encrypted ? PathOf(sibling) : file, EncryptedFileLoader.GetUnencryptedFilename(file));
     }

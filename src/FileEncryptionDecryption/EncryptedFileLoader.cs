@@ -84,36 +84,36 @@ namespace FileEncryptionDecryption
             switch (GetFileType(filename))
             {
                 case FileTypeEnum.EncryptedSpreadsheet:
-                    return Path.Combine(Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(filename) + ".xlsx");
+                    return Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + ".xlsx");
 
                 case FileTypeEnum.UnencryptedSpreadsheet:
-                    return Path.Combine(Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(filename) + ".FPSEnc");
+                    return Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + ".FPSEnc");
 
                 case FileTypeEnum.EncryptedXsltTransform:
-                    return Path.Combine(Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(filename) + ".xslt");
+                    return Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + ".xslt");
 
                 case FileTypeEnum.UnencryptedXsltTransform:
-                    return Path.Combine(Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(filename) + ".FPTEnc");
+                    return Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + ".FPTEnc");
 
                 case FileTypeEnum.EncryptedXmlDocument:
-                    return Path.Combine(Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(filename) + ".xml");
+                    return Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + ".xml");
 
                 case FileTypeEnum.UnencryptedXmlDocument:
-                    return Path.Combine(Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(filename) + ".FPXEnc");
+                    return Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + ".FPXEnc");
 
                 case FileTypeEnum.EncryptedPngImage:
-                    return Path.Combine(Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(filename) + ".png");
+                    return Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + ".png");
 
                 case FileTypeEnum.UnencryptedPngImage:
-                    return Path.Combine(Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(filename) + ".FPIEnc");
+                    return Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + ".FPIEnc");
 
                 // Stripping ".Poz" leaves the inner name, e.g. "pack.zip.Poz" gives "pack.zip".
                 case FileTypeEnum.EncryptedPozFile:
-                    return Path.Combine(Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar, Path.GetFileNameWithoutExtension(filename));
+                    return Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename));
             }
-            // Undefined types get ".Poz" appended to the whole filename argument, so a full path
-            // here is passed on to Path.Combine as an absolute second part.
-            return Path.Combine(Path.GetDirectoryName(filename) + Path.DirectorySeparatorChar, filename + ".Poz");
+            // Undefined types get ".Poz" appended to the whole file name, e.g. "notes.txt" gives
+            // "notes.txt.Poz".
+            return Path.Combine(Path.GetDirectoryName(filename), Path.GetFileName(filename) + ".Poz");
         }
 
         internal static bool IsEncryptedFileType(string filename)
