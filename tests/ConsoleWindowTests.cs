@@ -34,6 +34,8 @@ public class ConsoleWindowTests : IDisposable
         window.LogToFile = true;
         window.Dispose();
         Assert.Contains(" Closing application.", File.ReadAllText(_log));
+        Console.WriteLine("after closing");
+        Assert.DoesNotContain("after closing", File.ReadAllText(_log));
     }
 
     [Fact]

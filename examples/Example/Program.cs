@@ -18,9 +18,6 @@ namespace Example
             var form = new Form { Text = "Example" };
             var consoleWindow = new ConsoleWindow { Dock = DockStyle.Fill, LogFileName = "Example.log" };
             form.Controls.Add(consoleWindow);
-            // The closing line pumps messages (Application.DoEvents); under Mono, pumping them while
-            // the form is disposed takes the loop's quit message, so the panel goes first.
-            form.FormClosing += (sender, e) => consoleWindow.Dispose();
             form.Shown += (sender, e) => ShowFiles(args);
             Application.Run(form);
         }

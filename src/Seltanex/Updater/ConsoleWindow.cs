@@ -8,6 +8,7 @@ namespace Seltanex.Updater
     public class ConsoleWindow : RichTextBox
     {
         private readonly ConsoleWriter _consoleWriter = new ConsoleWriter();
+        private readonly TextWriter _previousConsoleOut = Console.Out;
         private string _logFileName = string.Empty;
         private System.ComponentModel.IContainer components;
         public bool LogToFile { get; set; }
@@ -62,7 +63,7 @@ namespace Seltanex.Updater
             Font = new Font("Lucida Console", 8, FontStyle.Regular);
             // Redirects console output for the whole process into this panel. This is skipped in
             // design mode so the designer's console is left alone.
-            if (!DesignMode)
+            if (System.ComponentModel.LicenseManager.UsageMode != System.ComponentModel.LicenseUsageMode.Designtime)
                 Console.SetOut(_consoleWriter);
             Disposed += ConsoleWindowDisposed;
         }
@@ -70,8 +71,9 @@ namespace Seltanex.Updater
         private void ConsoleWindowDisposed(object sender, EventArgs e)
         {
             // Written through the console so the closing line also goes through the redirected
-            // writer and the log file.
+            // writer and the log file; then the console goes back to the writer it had before.
             Console.WriteLine("Closing application.{0}{0}", Environment.NewLine);
+            Console.SetOut(_previousConsoleOut);
         }
 
         private void WriteToLogFile(string message)
@@ -88,17 +90,24 @@ namespace Seltanex.Updater
 
         private void ConsoleWriterTextChanged(object sender, TextWriterEventArgs e)
         {
-            // The colour is saved here and restored after the append, so only error text is shown
-            // in dark red.
+            // Once disposed, the panel can't take text, so the line only goes to the log.
+            if (IsDisposed)
+            {
+                WriteToLogFile(e.Text);
+                return;
+            }
+
+            // The colour is set at the caret for the append and restored after it, so only error
+            // text is shown in dark red.
             var tempForeColor = ForeColor;
             
             if (e.IsError)
-                ForeColor = Color.DarkRed;
+                SelectionColor = Color.DarkRed;
 
             AppendText(e.Text);
 
             if (e.IsError)
-                ForeColor = tempForeColor;
+                SelectionColor = tempForeColor;
 
             // Moves the caret to the end so ScrollToCaret keeps the newest output in view.
             SelectionStart = TextLength;
