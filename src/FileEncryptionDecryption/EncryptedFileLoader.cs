@@ -236,8 +236,7 @@ namespace FileEncryptionDecryption
             xmlDocument.XmlResolver = null;
             // The resolved name is passed on, and resolving it again gives the same name because
             // an encrypted name maps to itself.
-            var stream = GetMemoryStreamFromEncryptedFile(potentiallyEncryptedFilename);
-            using (stream)
+            using (var stream = GetMemoryStreamFromEncryptedFile(potentiallyEncryptedFilename))
             {
                 xmlDocument.Load(stream);
                 return xmlDocument;
@@ -322,8 +321,7 @@ namespace FileEncryptionDecryption
                 default:
                     throw new Exception("Invalid file type : " + Path.GetFileName(potentiallyEncryptedFilename));
             }
-            StreamReader streamReader = new StreamReader(GetMemoryStreamFromEncryptedFile(potentiallyEncryptedFilename));
-            using (streamReader)
+            using (var streamReader = new StreamReader(GetMemoryStreamFromEncryptedFile(potentiallyEncryptedFilename)))
             {
                 return streamReader.ReadToEnd();
             }
