@@ -199,9 +199,9 @@ namespace FileEncryptionDecryption
                 case FileTypeEnum.EncryptedPngImage:
                 case FileTypeEnum.EncryptedPozFile:
                     destinationBytes = Encryption.Decrypt(sourceBytes);
-                    var reader = ZipFile.Read(new MemoryStream(destinationBytes));
+                    var zip = ZipFile.Read(new MemoryStream(destinationBytes));
                     var ms = new MemoryStream();
-                    reader[0].Extract(ms);
+                    zip[0].Extract(ms);
                     // Extract leaves the position at the end, so it is rewound before the caller
                     // reads.
                     ms.Position = 0L;
